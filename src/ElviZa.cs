@@ -125,9 +125,15 @@ namespace Agilent.TMFramework.Connectivity
             AgilentIOLibrariesEventLog.Log = eventLogName;
 
             // With 0 retention days, the oldest entries are overwritten when the log is full, so
-            // writes never fail because the log is full.
-            AgilentIOLibrariesEventLog.ModifyOverflowPolicy(
-                OverflowAction.OverwriteAsNeeded, 0);
+            // writes never fail because the log is full. Mono's event log has no overflow policy.
+            try
+            {
+                AgilentIOLibrariesEventLog.ModifyOverflowPolicy(
+                    OverflowAction.OverwriteAsNeeded, 0);
+            }
+            catch (NotSupportedException)
+            {
+            }
 
             // Sends messages from IoLog through this service's event log writer.
             IoLog.WriteLogMessage = new IoLog.WriteLogMessageDelegate(EventViewerWriteEntry);
@@ -162,9 +168,9 @@ namespace Agilent.TMFramework.Connectivity
         }//end OnStart()
 
         /// <summary>
-        /// Order matters: raise the flag, signal the stopping event, give waiters a second, close
-        /// the named handles, then deal with the child processes, the LAN server, the shared memory
-        /// and the PXI resource manager.
+        /// Order matters: raise the flag, signal the stopping event and the LAN server's kill event,
+        /// give waiters a second, close the named handles, then deal with the child processes, the
+        /// shared memory and the PXI resource manager.
         /// </summary>
         protected override void OnStop()
         {
@@ -186,6 +192,7 @@ namespace Agilent.TMFramework.Connectivity
                     // checks it until the handle is closed.
                     GlobalObjectsNative.SetEvent (serviceStoppingHandle);
                 }
+                StopLanServer ();
 
                 // Gives processes waiting on the stopping event a second to react before the
                 // service closes its handles to the named objects.
@@ -270,7 +277,6 @@ namespace Agilent.TMFramework.Connectivity
                      EventLogEntryType.Error);
             }
 
-            StopLanServer ();
             UninitializeServiceSharedMemory();
 
             StopPXIRM();
