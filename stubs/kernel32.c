@@ -80,20 +80,25 @@ static int handle_fd(intptr_t h)
     return handle_fds[h] - 1;
 }
 
-/* Opens KIND-NAME, creating it with init (size bytes) when nobody has. */
+/* Opens KIND-NAME, creating it with init (size bytes) when nobody has. A new object is filled
+ * under another name and then linked into place, so no process sees it half made. */
 static int open_or_create(const char *kind, const char *name, const char *init, size_t size)
 {
-    char path[PATH_MAX];
+    static int created;
+    char path[PATH_MAX], temporary[PATH_MAX + 32];
     object_path(path, sizeof path, kind, name);
-    int fd = open(path, O_RDWR | O_CREAT | O_EXCL, 0666);
-    if (fd >= 0) {
-        if (size > 0 && (init ? write(fd, init, size) : ftruncate(fd, size)) < 0) {
-            close(fd);
-            return 0;
-        }
+    snprintf(temporary, sizeof temporary, "%s.%d.%d", path, (int)getpid(), __sync_fetch_and_add(&created, 1));
+    int fd = open(temporary, O_RDWR | O_CREAT | O_EXCL, 0666);
+    if (fd < 0)
+        return 0;
+    int filled = size == 0 || (init ? write(fd, init, size) == (ssize_t)size : ftruncate(fd, size) == 0);
+    int linked = filled && link(temporary, path) == 0;
+    unlink(temporary);
+    if (linked) {
         last_error = 0;
     } else {
-        fd = open(path, O_RDWR);
+        close(fd);
+        fd = filled ? open(path, O_RDWR) : -1;
         if (fd < 0)
             return 0;
         last_error = ERROR_ALREADY_EXISTS;

@@ -102,10 +102,21 @@ namespace ElviZa.Tests
         /// <summary>The entries' texts, without the time stamp line the service puts first.</summary>
         public List<string> Messages()
         {
-            using (EventLog log = new EventLog("AgilentIOLibraries"))
+            for (int attempt = 0; ; attempt++)
             {
-                return log.Entries.Cast<EventLogEntry>()
-                    .Select(e => e.Message.Substring(e.Message.IndexOf('\n') + 1)).ToList();
+                try
+                {
+                    using (EventLog log = new EventLog("AgilentIOLibraries"))
+                    {
+                        return log.Entries.Cast<EventLogEntry>()
+                            .Select(e => e.Message.Substring(e.Message.IndexOf('\n') + 1)).ToList();
+                    }
+                }
+                catch (Exception) when (attempt < 20)
+                {
+                    // Mono's local event log can be read while an entry's file is half written.
+                    Thread.Sleep(50);
+                }
             }
         }
 

@@ -46,7 +46,7 @@ namespace ElviZa.Tests
                     Assert.Equal(1, key.GetValue("RebootOccurred"));
                     Assert.Equal("0", key.GetValue("RebootRequiredVxi"));
                 }
-                Assert.Equal(4, run.Pids().Count);
+                Assert.True(ServiceRun.Eventually(() => run.Pids().Count == 4));
 
                 run.Stop();
                 Assert.True(run.IsSet(IOServiceControllerInterface.ServiceStoppingEventName));
@@ -71,8 +71,7 @@ namespace ElviZa.Tests
                 run.WaitFor("Unable to initialie NkoServer.");
                 Assert.False(run.IsSet(IOServiceControllerInterface.ReadyForIOEventName));
                 Assert.True(run.IsSet(IOServiceControllerInterface.ServiceRunningEventName));
-                Assert.Single(run.Pids("iproc488.exe"));
-                Assert.Single(run.Pids("iproc82357.exe"));
+                Assert.True(ServiceRun.Eventually(() => run.Pids("iproc488.exe").Count == 1 && run.Pids("iproc82357.exe").Count == 1));
             }
         }
     }
