@@ -1,0 +1,70 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Agilent.TMFramework.Connectivity;
+using Xunit;
+
+namespace ElviZa.Tests
+{
+    public class WatchdogTests
+    {
+        private const string NkoServer = "AgilentNkoServer.exe";
+
+        private static bool ANewNkoServerRuns(ServiceRun run, int old)
+        {
+            return ServiceRun.Eventually(() => run.Pids(NkoServer).Count == 1 && run.Pids(NkoServer)[0] != old);
+        }
+
+        [Fact]
+        public void AnNkoServerThatExitsIsStartedAndInitializedAgain()
+        {
+            using (ServiceRun run = new ServiceRun())
+            {
+                run.Start();
+                int first = run.Pids(NkoServer).Single();
+                run.SetEvent(IOServiceControllerInterface.ReadyForIOEventName, false);
+
+                Process.GetProcessById(first).Kill();
+                run.WaitFor("NkoServerWatchdog: NkoServer has exited.");
+                run.WaitFor("NkoServerWatchdog: Restarting NkoServer.");
+                run.WaitFor("NkoServer ready after ", 2);
+                Assert.True(run.IsSet(IOServiceControllerInterface.ReadyForIOEventName));
+                Assert.True(ANewNkoServerRuns(run, first));
+            }
+        }
+
+        [Fact]
+        public void AnNkoServerThatStopsAnsweringIsKilledAndStartedAgain()
+        {
+            using (ServiceRun run = new ServiceRun())
+            {
+                run.Start();
+                int first = run.Pids(NkoServer).Single();
+
+                File.Delete(Path.Combine(run.ObjectsDir, "pipe-" + IOServiceControllerInterface.NkoPipeName));
+                run.WaitFor("NkoServerWatchdog: NkoServer has stopped responding.  Try once more.");
+                run.WaitFor("NkoServerWatchdog: NkoServer has stopped responding. error=");
+                run.WaitFor("NkoServer ready after ", 2);
+                Assert.True(ANewNkoServerRuns(run, first));
+            }
+        }
+
+        [Fact]
+        public void WithoutAnIntervalNothingIsRestarted()
+        {
+            using (ServiceRun run = new ServiceRun())
+            {
+                using (var key = ServiceRun.Key())
+                    key.DeleteValue("NkoWatchdogIntervalMilliseconds");
+                run.Start();
+                run.WaitFor("NkoServerWatchdog: Not using NkoWatchdog thread.");
+
+                Process.GetProcessById(run.Pids(NkoServer).Single()).Kill();
+                Thread.Sleep(2000);
+                Assert.Empty(run.Pids(NkoServer));
+                Assert.DoesNotContain(run.Messages(), m => m.Contains("Restarting NkoServer"));
+            }
+        }
+    }
+}
