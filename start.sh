@@ -21,6 +21,7 @@ cat > "$software/values.xml" <<XML
 <value name="AutoStartIOServer" type="int">1</value>
 <value name="NkoWatchdogIntervalMilliseconds" type="int">5000</value>
 <value name="NkoStartupTimeoutMilliseconds" type="int">30000</value>
+<value name="NkoRestartDelayMilliseconds" type="int">500</value>
 </values>
 XML
 
