@@ -77,13 +77,13 @@ namespace ElviZa.Tests
         }
 
         /// <summary>OnStart as the service control manager calls it; waits for its thread to end.</summary>
-        public void Start(string lastEntry = "Agilent IO Libraries Service is now running.")
+        public void Start()
         {
             if (Service == null)
                 Construct();
             started = true;
             Call("OnStart", new object[] { new string[0] });
-            WaitFor(lastEntry);
+            WaitFor("Agilent IO Libraries Service is now running.");
         }
 
         public void Stop()
@@ -151,13 +151,10 @@ namespace ElviZa.Tests
             return set;
         }
 
-        public void SetEvent(string eventName, bool set)
+        public void ResetEvent(string eventName)
         {
             int handle = GlobalObjectsNative.CreateEvent(IntPtr.Zero, 1, 0, eventName);
-            if (set)
-                GlobalObjectsNative.SetEvent(handle);
-            else
-                GlobalObjectsNative.ResetEvent(handle);
+            GlobalObjectsNative.ResetEvent(handle);
             GlobalObjectsNative.CloseHandle(handle);
         }
 

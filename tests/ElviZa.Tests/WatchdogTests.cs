@@ -23,7 +23,7 @@ namespace ElviZa.Tests
             {
                 run.Start();
                 int first = run.Pids(NkoServer).Single();
-                run.SetEvent(IOServiceControllerInterface.ReadyForIOEventName, false);
+                run.ResetEvent(IOServiceControllerInterface.ReadyForIOEventName);
 
                 Process.GetProcessById(first).Kill();
                 run.WaitFor("NkoServerWatchdog: NkoServer has exited.");
