@@ -6,12 +6,13 @@
  *   mutex-NAME  created, never owned (the service never waits on it)
  *   map-NAME    the page-file mapping's bytes, mapped shared below 2^31
  *   pipe-NAME   a Unix socket that a stand-in program listens on (\\.\pipe\NAME)
- * Handles are small numbers that index a table in this process.
+ * Handles are small numbers that index a table in this process, shared by its threads.
  */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
 #include <limits.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -37,6 +38,7 @@ static __thread unsigned int last_error;
 static int handle_fds[MAX_HANDLES]; /* fd + 1 of handle i; 0 is a free slot */
 static size_t handle_sizes[MAX_HANDLES];
 static struct { void *address; size_t size; } views[MAX_VIEWS];
+static pthread_mutex_t tables = PTHREAD_MUTEX_INITIALIZER;
 
 unsigned int GetLastError(void) { return last_error; }
 void SetLastError(unsigned int code) { last_error = code; }
@@ -60,12 +62,15 @@ static void object_path(char *path, size_t size, const char *kind, const char *n
 
 static int new_handle(int fd, size_t size)
 {
+    pthread_mutex_lock(&tables);
     for (int h = 4; h < MAX_HANDLES; h++)
         if (handle_fds[h] == 0) {
             handle_fds[h] = fd + 1;
             handle_sizes[h] = size;
+            pthread_mutex_unlock(&tables);
             return h;
         }
+    pthread_mutex_unlock(&tables);
     close(fd);
     last_error = ERROR_INVALID_HANDLE;
     return 0;
@@ -170,25 +175,31 @@ int MapViewOfFile(int h, int access, int offset_high, int offset_low, int bytes)
     void *address = mmap(NULL, size, PROT_READ | PROT_WRITE, MAP_SHARED | MAP_32BIT, fd, offset_low);
     if (address == MAP_FAILED)
         return 0;
+    pthread_mutex_lock(&tables);
     for (int v = 0; v < MAX_VIEWS; v++)
         if (views[v].address == NULL) {
             views[v].address = address;
             views[v].size = size;
+            pthread_mutex_unlock(&tables);
             return (int)(intptr_t)address;
         }
+    pthread_mutex_unlock(&tables);
     munmap(address, size);
     return 0;
 }
 
 int UnmapViewOfFile(int address)
 {
-    for (int v = 0; v < MAX_VIEWS; v++)
+    int unmapped = 0;
+    pthread_mutex_lock(&tables);
+    for (int v = 0; v < MAX_VIEWS && !unmapped; v++)
         if (views[v].address != NULL && (int)(intptr_t)views[v].address == address) {
             munmap(views[v].address, views[v].size);
             views[v].address = NULL;
-            return 1;
+            unmapped = 1;
         }
-    return 0;
+    pthread_mutex_unlock(&tables);
+    return unmapped;
 }
 
 /* Only \\.\pipe\NAME: connects to the Unix socket DIR/pipe-NAME. */
@@ -257,12 +268,14 @@ int ReadFile(intptr_t h, unsigned char *buffer, unsigned int size, unsigned char
 
 int CloseHandle(int h)
 {
+    pthread_mutex_lock(&tables);
     int fd = handle_fd(h);
-    if (fd < 0)
-        return 0;
-    close(fd);
-    handle_fds[h] = 0;
-    return 1;
+    if (fd >= 0) {
+        close(fd);
+        handle_fds[h] = 0;
+    }
+    pthread_mutex_unlock(&tables);
+    return fd >= 0;
 }
 
 /* 64-bit Windows answers with its SysWOW64 folder, 32-bit Windows with 0: here, a folder named
