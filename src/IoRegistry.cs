@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Microsoft.Win32;
 
 namespace Agilent.TMFramework.Connectivity
@@ -10,11 +11,26 @@ namespace Agilent.TMFramework.Connectivity
     {
         public const string AgilentIOLibrariesKeyName = @"SOFTWARE\Agilent\AgilentIOLibraries";
 
+        /// <summary>
+        /// Mono forgets a key that one thread has open when another thread closes the same key, and
+        /// then reads defaults: the service's threads open it one at a time.
+        /// </summary>
+        private static readonly object oneAtATime = new object();
+
         private RegistryKey key;
 
         public IoRegistry()
         {
-            key = Registry.LocalMachine.CreateSubKey(AgilentIOLibrariesKeyName);
+            Monitor.Enter(oneAtATime);
+            try
+            {
+                key = Registry.LocalMachine.CreateSubKey(AgilentIOLibrariesKeyName);
+            }
+            catch
+            {
+                Monitor.Exit(oneAtATime);
+                throw;
+            }
         }
 
         public static string IolsInstallDir
@@ -67,9 +83,21 @@ namespace Agilent.TMFramework.Connectivity
             key.SetValue(name, value, RegistryValueKind.String);
         }
 
+        /// <summary>
+        /// Flushes first: Mono's Close leaves changes unsaved for seconds, so the next open would read
+        /// the old values.
+        /// </summary>
         public void Dispose()
         {
-            key.Close();
+            try
+            {
+                key.Flush();
+                key.Close();
+            }
+            finally
+            {
+                Monitor.Exit(oneAtATime);
+            }
         }
     }
 }

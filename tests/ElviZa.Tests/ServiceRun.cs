@@ -52,22 +52,33 @@ namespace ElviZa.Tests
             Environment.SetEnvironmentVariable("KERNEL32_OBJECTS_DIR", ObjectsDir);
             Environment.CurrentDirectory = SystemDir;
 
-            Registry.LocalMachine.DeleteSubKeyTree(IoRegistry.AgilentIOLibrariesKeyName, false);
-            using (RegistryKey key = Key())
-            {
-                key.SetValue("IolsInstallDir", InstallDir);
-                key.SetValue("IOLSVersionString", "9.8.7");
-                key.SetValue("AutoStartIOServer", 1);
-                key.SetValue("NkoStartupTimeoutMilliseconds", 10000);
-                key.SetValue("NkoWatchdogIntervalMilliseconds", 1000);
-                key.SetValue("NkoRestartDelayMilliseconds", 500);
-            }
+            SetValue("RebootOccurred", null);
+            SetValue("RebootRequiredVxi", null);
+            SetValue("IolsInstallDir", InstallDir);
+            SetValue("IOLSVersionString", "9.8.7");
+            SetValue("AutoStartIOServer", 1);
+            SetValue("NkoStartupTimeoutMilliseconds", 10000);
+            SetValue("NkoWatchdogIntervalMilliseconds", 1000);
+            SetValue("NkoRestartDelayMilliseconds", 500);
             Registry.LocalMachine.CreateSubKey(EventSourcesRoot).Close();
         }
 
         public static RegistryKey Key()
         {
             return Registry.LocalMachine.CreateSubKey(IoRegistry.AgilentIOLibrariesKeyName);
+        }
+
+        /// <summary>Sets, or with null deletes, one of the service's values, saved at once as IoRegistry saves.</summary>
+        public static void SetValue(string name, object value)
+        {
+            using (RegistryKey key = Key())
+            {
+                if (value == null)
+                    key.DeleteValue(name, false);
+                else
+                    key.SetValue(name, value);
+                key.Flush();
+            }
         }
 
         public Agilent.TMFramework.Connectivity.ElviZa Construct()

@@ -35,7 +35,7 @@ namespace ElviZa.Tests
                     at++;
                 }
                 int ready = messages.FindIndex(m => m.StartsWith("NkoServer ready after "));
-                Assert.True(messages.FindIndex(m => m.StartsWith("NkoServerWatchdog: thread has started.")) > ready);
+                Assert.True(messages.FindIndex(m => m.StartsWith("NkoServerWatchdog: thread has started.")) > ready, string.Join("\n", messages));
                 Assert.True(run.IsSet(IOServiceControllerInterface.ServiceRunningEventName));
                 Assert.True(run.IsSet(IOServiceControllerInterface.ReadyForIOEventName));
                 byte[] shared = File.ReadAllBytes(Path.Combine(run.ObjectsDir, "map-Global___AgilentServiceSharedMemoryInfoName"));
@@ -61,11 +61,8 @@ namespace ElviZa.Tests
         {
             using (ServiceRun run = new ServiceRun(withNkoServer: false))
             {
-                using (var key = ServiceRun.Key())
-                {
-                    key.SetValue("NkoStartupTimeoutMilliseconds", 1000);
-                    key.DeleteValue("NkoWatchdogIntervalMilliseconds");
-                }
+                ServiceRun.SetValue("NkoStartupTimeoutMilliseconds", 1000);
+                ServiceRun.SetValue("NkoWatchdogIntervalMilliseconds", null);
                 run.Start();
                 run.WaitFor("Unable to start process 'AgilentNkoServer.exe'");
                 run.WaitFor("Unable to initialie NkoServer.");

@@ -55,8 +55,7 @@ namespace ElviZa.Tests
         {
             using (ServiceRun run = new ServiceRun())
             {
-                using (var key = ServiceRun.Key())
-                    key.DeleteValue("NkoWatchdogIntervalMilliseconds");
+                ServiceRun.SetValue("NkoWatchdogIntervalMilliseconds", null);
                 run.Start();
                 run.WaitFor("NkoServerWatchdog: Not using NkoWatchdog thread.");
 
