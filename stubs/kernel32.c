@@ -172,7 +172,19 @@ int MapViewOfFile(int h, int access, int offset_high, int offset_low, int bytes)
     if (fd < 0)
         return 0;
     size_t size = bytes ? (size_t)bytes : handle_sizes[h];
+#ifdef MAP_32BIT
     void *address = mmap(NULL, size, PROT_READ | PROT_WRITE, MAP_SHARED | MAP_32BIT, fd, offset_low);
+#else
+    /* No MAP_32BIT (Arm): try hint addresses below 2^31, 1 MiB apart, until one is free. */
+    void *address = MAP_FAILED;
+    for (uintptr_t hint = 0x100000; address == MAP_FAILED && hint + size <= 0x80000000u; hint += 0x100000) {
+        address = mmap((void *)hint, size, PROT_READ | PROT_WRITE, MAP_SHARED | MAP_FIXED_NOREPLACE, fd, offset_low);
+        if (address != MAP_FAILED && address != (void *)hint) { /* a kernel without NOREPLACE took it as a hint */
+            munmap(address, size);
+            address = MAP_FAILED;
+        }
+    }
+#endif
     if (address == MAP_FAILED)
         return 0;
     pthread_mutex_lock(&tables);
