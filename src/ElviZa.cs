@@ -211,6 +211,12 @@ namespace Agilent.TMFramework.Connectivity
                     serviceRunningHandle = -1;
                 }
 
+                if (HandleValid (readyForIOHandle))
+                {
+                    GlobalObjectsNative.CloseHandle(readyForIOHandle);
+                    readyForIOHandle = -1;
+                }
+
                 if (HandleValid (lanServerKillHandle))
                 {
                     GlobalObjectsNative.CloseHandle(lanServerKillHandle);
@@ -575,8 +581,8 @@ namespace Agilent.TMFramework.Connectivity
                 // start PXI Resource Manager service
                 timeout = 0;
                 controller.Start();
-                // The wait ends as soon as the status leaves Stopped, for example at StartPending.
-                while (controller.Status == ServiceControllerStatus.Stopped)
+                // The wait goes on through StartPending until the status is Running.
+                while (controller.Status != ServiceControllerStatus.Running)
                 {
                     if (timeout >= 50)
                         break;
@@ -1226,6 +1232,12 @@ namespace Agilent.TMFramework.Connectivity
                         EventViewerWriteEntry("NkoServerWatchdog: Restarting NkoServer.");
                         StartProcess(NkoServerIndex);
                         InitializeNkoServer(NkoServerIndex);
+
+                        // The start failed: the next try waits, as a restart does.
+                        if (mServer[NkoServerIndex] == null)
+                        {
+                            System.Threading.Thread.Sleep(restartDelayMilliseconds);
+                        }
                     }
                     else
                     {
@@ -1451,7 +1463,7 @@ namespace Agilent.TMFramework.Connectivity
 
         /// <summary>
         /// Launches the remote I/O server from the install directory. Any start error is caught and
-        /// logged, and lanServerRunning is then set to true in every case.
+        /// logged; lanServerRunning is set to true only once the process has started.
         /// </summary>
         private void StartLanServer()
         {
@@ -1477,6 +1489,7 @@ namespace Agilent.TMFramework.Connectivity
 
                 //start process
                 lanServer.Start();
+                lanServerRunning = true;
                 lanServer.Refresh();
 
                 EventViewerWriteEntry(string.Format("Remote IO Server started (process: {0}).",
@@ -1487,8 +1500,6 @@ namespace Agilent.TMFramework.Connectivity
                 EventViewerWriteEntry(string.Format("Error starting remote IO server\n{0}",ex.ToString()),
                     EventLogEntryType.Error);
             }
-
-            lanServerRunning = true;
         }
 
         /// <summary>
@@ -1589,8 +1600,9 @@ namespace Agilent.TMFramework.Connectivity
 
         /// <summary>
         /// Swaps gpib-32.dll in the chosen system directory. Enabling backs up the current file to
-        /// gpib-32.orig.dll and copies agtgpib32.dll over it. Disabling restores the backup, or
-        /// deletes gpib-32.dll when there is no backup. Returns false when a step fails.
+        /// gpib-32.orig.dll, unless a backup is already there, and copies agtgpib32.dll over it.
+        /// Disabling restores the backup, or deletes gpib-32.dll when there is no backup. Returns
+        /// false when a step fails.
         /// </summary>
         private bool EnableAgilent488(bool enable, bool sysWow64)
         {
@@ -1622,9 +1634,12 @@ namespace Agilent.TMFramework.Connectivity
 
             if (enable)
             {
+                // A backup left by an earlier enable holds the original, so it is kept.
+                bool backupExists = File.Exists(orig488Path);
+
                 // Has to be copy-delete, to avoid a 'dependency problem'
                 // Clear walledgarden directory
-                if (File.Exists(walledGardenPath))
+                if (File.Exists(walledGardenPath) && !backupExists)
                 {
                     try
                     {
@@ -1662,9 +1677,12 @@ namespace Agilent.TMFramework.Connectivity
                     {
                         try
                         {
-                            // The overwrite failed, so gpib-32.dll is still in place. The backup
-                            // copy is removed to leave only the starting files.
-                            File.Delete(orig488Path);
+                            // The overwrite failed, so gpib-32.dll is still in place. A backup
+                            // made by this call is removed to leave only the starting files.
+                            if (!backupExists)
+                            {
+                                File.Delete(orig488Path);
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -1812,8 +1830,11 @@ namespace Agilent.TMFramework.Connectivity
             Delegate d = Delegate.CreateDelegate(m_Forward.GetType(), this, "ServiceCallbackEx");
             commandCallbackExField.SetValue(this, d);
 
-            // Creates a new event log component, replacing the one created by the constructor.
+            // Creates a new event log component, replacing the one created by the constructor, and
+            // gives it the same source and log.
             InitializeComponent();
+            AgilentIOLibrariesEventLog.Source = eventLogSource;
+            AgilentIOLibrariesEventLog.Log = eventLogName;
         }//end PowerEventSetup()
 
         // Intercept SERVICE_CONTROL_POWEREVENT (13) and route it to OnPowerEvent;

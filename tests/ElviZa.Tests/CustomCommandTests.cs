@@ -92,6 +92,10 @@ namespace ElviZa.Tests
             Assert.Equal("other", File.ReadAllText("gpib-32.orig.dll"));
             Assert.Equal("agilent", File.ReadAllText("gpib-32.dll"));
 
+            // A second enable keeps the original in the backup.
+            Assert.Equal("successful completed", Command(133));
+            Assert.Equal("other", File.ReadAllText("gpib-32.orig.dll"));
+
             Assert.Equal("successful completed", Command(132));
             Assert.Equal("other", File.ReadAllText("gpib-32.dll"));
             Assert.False(File.Exists("gpib-32.orig.dll"));
@@ -105,15 +109,22 @@ namespace ElviZa.Tests
         public void A488StepThatFailsReportsFailure()
         {
             WriteFiles(".", "other");
-            // A backup that cannot be written: a link to a folder that does not exist.
-            System.Diagnostics.Process.Start("ln", "-s /nonexistent/gpib-32.orig.dll gpib-32.orig.dll").WaitForExit();
+            // A gpib-32.dll that can be neither read nor written: a link to a folder that does not exist.
+            File.Delete("gpib-32.dll");
+            System.Diagnostics.Process.Start("ln", "-s /nonexistent/gpib-32.dll gpib-32.dll").WaitForExit();
             try
             {
                 Assert.Equal("completed", Command(133));
-                Assert.Equal("other", File.ReadAllText("gpib-32.dll"));
+                Assert.False(File.Exists("gpib-32.orig.dll"));
+
+                // Enabled before: the backup of the original stays.
+                File.WriteAllText("gpib-32.orig.dll", "other");
+                Assert.Equal("completed", Command(133));
+                Assert.Equal("other", File.ReadAllText("gpib-32.orig.dll"));
             }
             finally
             {
+                File.Delete("gpib-32.dll");
                 File.Delete("gpib-32.orig.dll");
             }
         }

@@ -51,6 +51,23 @@ namespace ElviZa.Tests
         }
 
         [Fact]
+        public void AnNkoServerThatCannotStartIsTriedAgainAfterTheRestartDelay()
+        {
+            using (ServiceRun run = new ServiceRun(withNkoServer: false))
+            {
+                ServiceRun.SetValue("NkoStartupTimeoutMilliseconds", 1000);
+                ServiceRun.SetValue("NkoRestartDelayMilliseconds", 1000);
+                run.Construct();
+                run.Call("OnStart", new object[] { new string[0] });
+                Thread.Sleep(3500);
+                run.Stop();
+                // Counted as files first: Mono's event log reads slowly once it is flooded.
+                Assert.InRange(Directory.GetFiles(Path.Combine(run.Dir, "eventlog", "AgilentIOLibraries"), "*.log").Length, 1, 100);
+                Assert.InRange(run.Messages().Count(m => m.Contains("Restarting NkoServer")), 2, 5);
+            }
+        }
+
+        [Fact]
         public void WithoutAnIntervalNothingIsRestarted()
         {
             using (ServiceRun run = new ServiceRun())
