@@ -55,7 +55,6 @@ namespace ElviZa.Tests
         {
             using (ServiceRun run = new ServiceRun(withNkoServer: false))
             {
-                ServiceRun.SetValue("NkoStartupTimeoutMilliseconds", 1000);
                 ServiceRun.SetValue("NkoRestartDelayMilliseconds", 1000);
                 run.Construct();
                 run.Call("OnStart", new object[] { new string[0] });
