@@ -761,7 +761,6 @@ namespace Agilent.TMFramework.Connectivity
                 // Wait for NKO-Server to signal that it is running
                 EventViewerWriteEntry(string.Format("Opening nkoServerRunningEvent. (NkoStartupTimeoutMilliseconds = {0})",
                     nkoStartupTimeoutMilliseconds));
-                const string serverRunningEventName = "Global\\__AgilentNkoServerRunningEvent";
                 int nkoServerRunningEvent = -1;
 
                 int nkoTimeoutMilliseconds = nkoStartupTimeoutMilliseconds;
@@ -772,7 +771,7 @@ namespace Agilent.TMFramework.Connectivity
                 while ((! HandleValid (nkoServerRunningEvent)) && (nkoTimeoutMilliseconds > 0))
                 {
                     nkoServerRunningEvent = GlobalObjectsNative.OpenEvent(0x1F0003 /* EVENT_ALL_ACCESS */, false,
-                        serverRunningEventName);
+                        IOServiceControllerInterface.NkoServerRunningEventName);
 
                     TimeSpan elapsed = DateTime.Now - startTime;
                     // Remaining time is recomputed from the wall clock. With a timeout of 120000
@@ -889,7 +888,7 @@ namespace Agilent.TMFramework.Connectivity
 
             IntPtr securityAttributes = new IntPtr (0);
 
-            string nkoPipeName = string.Format("\\\\.\\pipe\\{0}", "AgilentIOLibrariesNkoPipe_20070208");
+            string nkoPipeName = string.Format("\\\\.\\pipe\\{0}", IOServiceControllerInterface.NkoPipeName);
 
             // With FileShareNone, if every pipe instance is busy, CreateFile fails, and a server
             // that is only busy counts as not responding.
@@ -1016,7 +1015,7 @@ namespace Agilent.TMFramework.Connectivity
 
             IntPtr securityAttributes = new IntPtr(0);
 
-            string nkoPipeName = string.Format("\\\\.\\pipe\\{0}", "AgilentIOLibrariesNkoPipe_20070208");
+            string nkoPipeName = string.Format("\\\\.\\pipe\\{0}", IOServiceControllerInterface.NkoPipeName);
 
             int hPipeIfx = GlobalObjectsNative.CreateFile(nkoPipeName,
                                                           (uint)(NamedPipeNative.GenericRead | NamedPipeNative.GenericWrite),
@@ -1350,13 +1349,13 @@ namespace Agilent.TMFramework.Connectivity
                 serviceRunningHandle = GlobalObjectsNative.CreateEvent (securityAttributes,
                         1, // manual reset
                         0,
-                        "Global\\__ElviZaIsRunning");
-                LogEventCreationError (serviceRunningHandle, "Global\\__ElviZaIsRunning");
+                        IOServiceControllerInterface.ServiceRunningEventName);
+                LogEventCreationError (serviceRunningHandle, IOServiceControllerInterface.ServiceRunningEventName);
                 serviceStoppingHandle = GlobalObjectsNative.CreateEvent (securityAttributes,
                         1, // manual reset
                         0,
-                        "Global\\__ElviZaIsStopping");
-                LogEventCreationError (serviceStoppingHandle, "Global\\__ElviZaIsStopping");
+                        IOServiceControllerInterface.ServiceStoppingEventName);
+                LogEventCreationError (serviceStoppingHandle, IOServiceControllerInterface.ServiceStoppingEventName);
 
                 // If the named event already exists, CreateEvent returns it with its current state
                 // and ignores the initial state. The explicit reset makes sure it does not start
@@ -1370,34 +1369,34 @@ namespace Agilent.TMFramework.Connectivity
                 lanServerKillHandle = GlobalObjectsNative.CreateEvent (securityAttributes,
                         1, // manual reset
                         0,
-                        "Global\\__Agilent_IOLibs_LanServer_20070223_kill");
-                LogEventCreationError (lanServerKillHandle, "Global\\__Agilent_IOLibs_LanServer_20070223_kill");
+                        IOServiceControllerInterface.LanServerKillEventName);
+                LogEventCreationError (lanServerKillHandle, IOServiceControllerInterface.LanServerKillEventName);
 
                 // Manual-reset, so once SignalReadyForIOEvent sets it, processes that check it
                 // later still see it signaled.
                 readyForIOHandle = GlobalObjectsNative.CreateEvent (securityAttributes,
                         1, // manual reset
                         0,
-                        "Global\\__AgilentIOLibrariesReadyForIO");
-                LogEventCreationError (readyForIOHandle, "Global\\__AgilentIOLibrariesReadyForIO");
+                        IOServiceControllerInterface.ReadyForIOEventName);
+                LogEventCreationError (readyForIOHandle, IOServiceControllerInterface.ReadyForIOEventName);
 
                 // Create and initialize events and Mutex used for communication with
                 // the remote LAN service process.
                 commandSuccessfulHandle = GlobalObjectsNative.CreateEvent (securityAttributes,
                         1, // manual reset
                         0,
-                        "Global\\__AgilentIOServiceCommandSuccessful");
-                LogEventCreationError (commandSuccessfulHandle, "Global\\__AgilentIOServiceCommandSuccessful");
+                        IOServiceControllerInterface.CommandSuccessfulEventName);
+                LogEventCreationError (commandSuccessfulHandle, IOServiceControllerInterface.CommandSuccessfulEventName);
                 commandCompletedHandle = GlobalObjectsNative.CreateEvent (securityAttributes,
                         1, // manual reset
                         0,
-                        "Global\\__AgilentIOServiceCommandCompleted");
-                LogEventCreationError (commandCompletedHandle, "Global\\__AgilentIOServiceCommandCompleted");
+                        IOServiceControllerInterface.CommandCompletedEventName);
+                LogEventCreationError (commandCompletedHandle, IOServiceControllerInterface.CommandCompletedEventName);
                 // Created unowned. The service itself never waits on it.
                 commandMutexHandle = GlobalObjectsNative.CreateMutex (securityAttributes,
                         0,
-                        "Global\\__AgilentIOServiceCommandMutex");
-                LogEventCreationError (commandMutexHandle, "Global\\__AgilentIOServiceCommandMutex");
+                        IOServiceControllerInterface.CommandMutexName);
+                LogEventCreationError (commandMutexHandle, IOServiceControllerInterface.CommandMutexName);
             }
             catch(Exception ex)
             {
@@ -1881,7 +1880,7 @@ namespace Agilent.TMFramework.Connectivity
                                 4, // PAGE_READWRITE
                                 0,
                                 IOServiceControllerInterface.ServiceSharedMemoryStructSize,
-                                "Global\\__AgilentServiceSharedMemoryInfoName");
+                                IOServiceControllerInterface.ServiceSharedMemoryInfoName);
 
                 // CreateFileMapping returns 0 on failure. In that case no view is mapped and the
                 // pointer stays 0.
