@@ -307,27 +307,27 @@ namespace Agilent.TMFramework.Connectivity
                 GlobalObjectsNative.ResetEvent (commandCompletedHandle);
                 GlobalObjectsNative.ResetEvent (commandSuccessfulHandle);
 
-                switch (command)
+                switch ((IOServiceControllerInterface.Command)command)
                 {
                     // Codes 128 and 129 do no work and only report failure or success, which lets
                     // a client exercise the result handshake.
-                    case 128:
+                    case IOServiceControllerInterface.Command.Failure:
                         EventViewerWriteEntry("OnCustomCommand: Falure command received");
                         commandSuccess = false;
                         break;
 
-                    case 129:
+                    case IOServiceControllerInterface.Command.Success:
                         EventViewerWriteEntry("OnCustomCommand: Success command received");
                         commandSuccess = true;
                         break;
 
-                    case 130:
+                    case IOServiceControllerInterface.Command.StopRemoteIOServer:
                         EventViewerWriteEntry("OnCustomCommand: StopRemoteIOServer command received");
                         StopLanServer();
                         commandSuccess = true;
                         break;
 
-                    case 131:
+                    case IOServiceControllerInterface.Command.StartRemoteIOServer:
                         // StartLanServer catches and logs its own errors, so this command always
                         // reports success.
                         StartLanServer();
@@ -337,33 +337,33 @@ namespace Agilent.TMFramework.Connectivity
 
                     // Codes 132 and 133 act on the native system directory. Codes 135 and 136 act
                     // on the SysWOW64 directory.
-                    case 132:
+                    case IOServiceControllerInterface.Command.DisableAgilent488:
                         EventViewerWriteEntry("OnCustomCommand: DisableAgilent488 command received");
                         commandSuccess = EnableAgilent488(false, SysWow64False);
                         break;
 
-                    case 133:
+                    case IOServiceControllerInterface.Command.EnableAgilent488:
                         EventViewerWriteEntry("OnCustomCommand: EnableAgilent488 command received");
                         commandSuccess = EnableAgilent488(true, SysWow64False);
                         break;
 
-                    case 135:
+                    case IOServiceControllerInterface.Command.DisableAgilent488SysWow64:
                         EventViewerWriteEntry("OnCustomCommand: DisableAgilent488SysWow64 command received");
                         commandSuccess = EnableAgilent488(false, SysWow64True);
                         break;
 
-                    case 136:
+                    case IOServiceControllerInterface.Command.EnableAgilent488SysWow64:
                         EventViewerWriteEntry("OnCustomCommand: EnableAgilent488SysWow64 command received");
                         commandSuccess = EnableAgilent488(true, SysWow64True);
                         break;
 
-                    case 134:
+                    case IOServiceControllerInterface.Command.UpdateSharedMemory:
                         EventViewerWriteEntry("OnCustomCommand: UpdateSharedMemory command received");
                         MarshalServiceSharedMemory();
                         commandSuccess = true;
                         break;
 
-                    case 137:
+                    case IOServiceControllerInterface.Command.RestartAgilentPxiResourceManager:
                         EventViewerWriteEntry("OnCustomCommand: RestartAgilentPxiResourceManager command received");
                         // StartPXIRM logs its own failures and returns nothing, so success is
                         // reported unconditionally.
