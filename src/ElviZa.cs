@@ -175,7 +175,7 @@ namespace Agilent.TMFramework.Connectivity
         protected override void OnStop()
         {
             // Keeps "-1" in the final log entry if reading the process id throws.
-            string myPath = "-1";
+            string myProcessId = "-1";
 
             // Set before anything else so the watchdog's outer loop does not start the NKO server
             // again during shutdown.
@@ -183,7 +183,7 @@ namespace Agilent.TMFramework.Connectivity
 
             try
             {
-                myPath = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
+                myProcessId = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
 
                 // Signal the service stopping event to indicate we are stopping.
                 if (HandleValid (serviceStoppingHandle))
@@ -288,7 +288,7 @@ namespace Agilent.TMFramework.Connectivity
             StopPXIRM();
             StopAgPciMem();
 
-            EventViewerWriteEntry (String.Format ("Agilent IO Libraries Service has stopped.  pid = {0}", myPath));
+            EventViewerWriteEntry (String.Format ("Agilent IO Libraries Service has stopped.  pid = {0}", myProcessId));
         }//end OnStop()
 
         /// <summary>
@@ -473,9 +473,9 @@ namespace Agilent.TMFramework.Connectivity
         {
             // Get own process Id.  We copy that for the other child processes we start
             // so that they know our process id.
-            string myPath = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
+            string myProcessId = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
 
-            EventViewerWriteEntry(string.Format("Agilent IO Libraries Service is starting.  pid = {0}", myPath));
+            EventViewerWriteEntry(string.Format("Agilent IO Libraries Service is starting.  pid = {0}", myProcessId));
 
             // Runs before the expiry check so that clients can read the expiry state from shared
             // memory even when nothing else starts.
@@ -1130,9 +1130,9 @@ namespace Agilent.TMFramework.Connectivity
                         // comma or text that does not parse, nkoHandle ends up 0.
                         string inputstring = System.Text.Encoding.ASCII.GetString(readBuffer);
                         if (inputstring.Contains(",")) {
-                            int i1 = inputstring.IndexOf(",");
-                            if (i1>0) {
-                                string responseHandleString = inputstring.Substring(0, i1);
+                            int commaIndex = inputstring.IndexOf(",");
+                            if (commaIndex>0) {
+                                string responseHandleString = inputstring.Substring(0, commaIndex);
 
                                 bool parsed = Int32.TryParse(responseHandleString, out nkoHandle);
                             }

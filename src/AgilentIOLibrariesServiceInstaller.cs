@@ -9,13 +9,13 @@ namespace Agilent.TMFramework.Connectivity
     /// RunInstaller(true) lets the install tool find this class and register the service.
     /// </summary>
     [RunInstaller(true)]
-    public class AgilentIOLibrariesServcieInstaller : Installer
+    public class AgilentIOLibrariesServiceInstaller : Installer
     {
         private System.ComponentModel.IContainer components;
         private ServiceProcessInstaller ElviZaProcessInstaller;
         private ServiceInstaller ElviZaInstaller;
 
-        public AgilentIOLibrariesServcieInstaller()
+        public AgilentIOLibrariesServiceInstaller()
         {
             InitializeComponent();
         }
@@ -55,7 +55,7 @@ namespace Agilent.TMFramework.Connectivity
                     "rpcss"};
             this.ElviZaInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             // 
-            // AgilentIOLibrariesServcieInstaller
+            // AgilentIOLibrariesServiceInstaller
             // 
             this.Installers.AddRange(new System.Configuration.Install.Installer[] {
             this.ElviZaProcessInstaller,
