@@ -893,7 +893,7 @@ namespace Agilent.TMFramework.Connectivity
             // With FileShareNone, if every pipe instance is busy, CreateFile fails, and a server
             // that is only busy counts as not responding.
             int hPipeIfx = GlobalObjectsNative.CreateFile (nkoPipeName,
-                                                       (uint) (NamedPipeNative.GenericRead | NamedPipeNative.GenericWrite),
+                                                       NamedPipeNative.GenericRead | NamedPipeNative.GenericWrite,
                                                        NamedPipeNative.FileShareNone,
                                                        securityAttributes,
                                                        NamedPipeNative.OpenExisting,
@@ -914,7 +914,7 @@ namespace Agilent.TMFramework.Connectivity
                 byte[] bytesWritten = new byte[IoNativeMethods.IntegerSize];
                 success = NamedPipeNative.WriteFile (hPipe,
                                                      BitConverter.GetBytes (messageLength),
-                                                     ((uint) IoNativeMethods.IntegerSize),
+                                                     IoNativeMethods.IntegerSize,
                                                      bytesWritten,
                                                      0);
                 if (success == false)
@@ -993,14 +993,11 @@ namespace Agilent.TMFramework.Connectivity
         /// </summary>
         private bool NkoServerSendCloseMessage(uint processId, int eventHandle)
         {
-            bool created = false;
             int closedHandle = 0;
 
             string closeMessage = string.Format("<CloseHandle ProcId=\"{0}\" Handle=\"{1}\"/>", processId,
                 eventHandle);
-            created = NkoServerSendMessage(closeMessage, out closedHandle);
-
-            return created;
+            return NkoServerSendMessage(closeMessage, out closedHandle);
         }
 
         /// <summary>
@@ -1018,7 +1015,7 @@ namespace Agilent.TMFramework.Connectivity
             string nkoPipeName = string.Format("\\\\.\\pipe\\{0}", IOServiceControllerInterface.NkoPipeName);
 
             int hPipeIfx = GlobalObjectsNative.CreateFile(nkoPipeName,
-                                                          (uint)(NamedPipeNative.GenericRead | NamedPipeNative.GenericWrite),
+                                                          NamedPipeNative.GenericRead | NamedPipeNative.GenericWrite,
                                                           NamedPipeNative.FileShareNone,
                                                           securityAttributes,
                                                           NamedPipeNative.OpenExisting,
@@ -1061,7 +1058,7 @@ namespace Agilent.TMFramework.Connectivity
             // x86 and x64.
             success = NamedPipeNative.WriteFile(hPipeIntPtr,
                                                  BitConverter.GetBytes(messageLength),
-                                                 ((uint)IoNativeMethods.IntegerSize),
+                                                 IoNativeMethods.IntegerSize,
                                                  bytesWritten,
                                                  0);
 
@@ -1134,7 +1131,7 @@ namespace Agilent.TMFramework.Connectivity
                             if (commaIndex>0) {
                                 string responseHandleString = inputstring.Substring(0, commaIndex);
 
-                                bool parsed = Int32.TryParse(responseHandleString, out nkoHandle);
+                                Int32.TryParse(responseHandleString, out nkoHandle);
                             }
                         }
 
@@ -1313,8 +1310,7 @@ namespace Agilent.TMFramework.Connectivity
 
         private bool HandleValid(int handle)
         {
-            bool result = ((handle != 0) && (handle != -1));
-            return result;
+            return (handle != 0) && (handle != -1);
         }
 
         /// <summary>
@@ -1451,9 +1447,7 @@ namespace Agilent.TMFramework.Connectivity
         /// </summary>
         private void AutoStartLanServer()
         {
-            bool autoStart = IoRegistry.AutoStartIOServer;
-
-            if (autoStart == true)
+            if (IoRegistry.AutoStartIOServer)
             {
                 //Start the LAN server
                 StartLanServer();
@@ -1776,8 +1770,7 @@ namespace Agilent.TMFramework.Connectivity
                 using (IoRegistry ioRegistry = new IoRegistry())
                 {
                     const string valueName = "NkoStartupTimeoutMilliseconds";
-                    int regTimeoutValue = ioRegistry.GetValue(valueName, timeoutMilliseconds);
-                    timeoutMilliseconds = regTimeoutValue;
+                    timeoutMilliseconds = ioRegistry.GetValue(valueName, timeoutMilliseconds);
                 }
             }
             catch (Exception ex)
