@@ -24,11 +24,11 @@ namespace Agilent.TMFramework.Connectivity
         #region Constants
 
         // GPIB-32 stuff
-        private const bool SysWow64True = true;
         /// <summary>
         /// Passed as the second argument of EnableAgilent488 to pick the SysWOW64 directory instead
         /// of the native system directory.
         /// </summary>
+        private const bool SysWow64True = true;
         private const bool SysWow64False = false;
 
         #endregion
@@ -1836,8 +1836,7 @@ namespace Agilent.TMFramework.Connectivity
             EventViewerWriteEntry(string.Format("ServiceCallbackEx: command={0}, eventType={1}",
                 command, eventType));
 
-            // 13 is the power event code in the existing comment. Every other code goes back to
-            // the framework's own handler unchanged.
+            // Every other code goes back to the framework's own handler unchanged.
             if (13 != command)
             {
                 return (int)m_Forward.DynamicInvoke(command, eventType, eventData, eventContext);

@@ -10,7 +10,7 @@ namespace Agilent.TMFramework.Connectivity
         /// </summary>
         public static WriteLogMessageDelegate WriteLogMessage;
 
-        // Private constructor: a logger object is not something you can create in C#.
+        // Static members only: no instances.
         private IoLog()
         {
         }
