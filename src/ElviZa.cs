@@ -991,24 +991,24 @@ namespace Agilent.TMFramework.Connectivity
         /// Asks the server to close a handle it created earlier. Returns whether the pipe could be
         /// opened, not whether the close worked.
         /// </summary>
-        private bool NkoServerSendCloseMessage(uint processId, int eventHandle)
+        private bool NkoServerSendCloseMessage(uint processId, int handle)
         {
             int closedHandle = 0;
 
             string closeMessage = string.Format("<CloseHandle ProcId=\"{0}\" Handle=\"{1}\"/>", processId,
-                eventHandle);
+                handle);
             return NkoServerSendMessage(closeMessage, out closedHandle);
         }
 
         /// <summary>
         /// Opens a new pipe connection for each message and closes it afterwards. Returns true once
-        /// the pipe opens, even if the exchange fails. eventHandle is 0 unless a reply carried a
+        /// the pipe opens, even if the exchange fails. handle is 0 unless a reply carried a
         /// handle.
         /// </summary>
-        private bool NkoServerSendMessage(string createEventMessage, out int eventHandle)
+        private bool NkoServerSendMessage(string message, out int handle)
         {
             bool created = false;
-            eventHandle = 0;
+            handle = 0;
 
             IntPtr securityAttributes = new IntPtr(0);
 
@@ -1024,7 +1024,7 @@ namespace Agilent.TMFramework.Connectivity
             if (hPipeIfx != -1)
             {
                 IntPtr hPipe = new IntPtr(hPipeIfx);
-                NkoServerCommunicate(hPipe, createEventMessage, out eventHandle);
+                NkoServerCommunicate(hPipe, message, out handle);
                 GlobalObjectsNative.CloseHandle(hPipeIfx);
                 created = true;
             }
